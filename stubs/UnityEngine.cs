@@ -98,12 +98,8 @@ namespace UnityEngine
         {
             AssetBundle bundle = new AssetBundle();
             using (StreamReader reader = new StreamReader(stream))
-            {
-                string path;
-                while ((path = reader.ReadLine()) != null)
-                    if (path.Trim().Length > 0)
-                        bundle.assets[path.Trim()] = null;
-            }
+                foreach (string path in reader.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    bundle.assets[path.Trim()] = null;
             return bundle;
         }
 
