@@ -227,10 +227,9 @@ namespace JungianHuntress_Persona3YukariMod
             }
             catch (FieldException ex)
             {
-                ElementException innerEx;
                 // When the cause names an element, its number and message are logged along with
                 // the field label.
-                if ((innerEx = ex.InnerException as ElementException) != null)
+                if (ex.InnerException is ElementException innerEx)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {ex.Message}, element: {innerEx.Index}");
@@ -361,8 +360,7 @@ namespace JungianHuntress_Persona3YukariMod
             }
             catch (FieldException ex)
             {
-                ElementException innerEx;
-                if ((innerEx = ex.InnerException as ElementException) != null)
+                if (ex.InnerException is ElementException innerEx)
                 {
                     InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                     InstanceLogger.LogWarning($"Field causing issue: {ex.Message}, element: {innerEx.Index}");
