@@ -154,7 +154,6 @@ namespace JungianHuntress_Persona3YukariMod
                 // Passing true includes inactive children, so renderers disabled on the prefab can
                 // still be matched by name.
                 renderers = model.GetComponentsInChildren<Renderer>(true);
-                Light[] lights = model.GetComponentsInChildren<Light>(true);
 
                 // Generate Skin
                 skin = ScriptableObject.CreateInstance<SkinDef>();
@@ -286,7 +285,6 @@ namespace JungianHuntress_Persona3YukariMod
                 }
 
                 renderers = model.GetComponentsInChildren<Renderer>(true);
-                Light[] lights = model.GetComponentsInChildren<Light>(true);
 
                 // Generate Skin
                 skin = ScriptableObject.CreateInstance<SkinDef>();

@@ -68,8 +68,6 @@ namespace UnityEngine
 
     public class Renderer : Component { }
 
-    public class Light : Component { }
-
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
