@@ -171,7 +171,7 @@ namespace JungianHuntress_Persona3YukariMod
                 skin.rootObject = model;
 
                 // Base Skins
-                TryCatchThrow("Base Skins", () => skin.baseSkins = new[] { ThrowIfOutOfBounds(0, $"Index 0 is out of bounds of skins array", skinController.skins, 0) });
+                TryCatchThrow("Base Skins", () => skin.baseSkins = new[] { ThrowIfOutOfBounds(0, "Index 0 is out of bounds of skins array", skinController.skins, 0) });
 
                 // Unlockable Name
                 TryCatchThrow("Unlockable Name", () => skin.unlockableDef = ContentManager.unlockableDefs.FirstOrDefault(def => def.cachedName == "Yukari Takeba"));
@@ -189,7 +189,7 @@ namespace JungianHuntress_Persona3YukariMod
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/YukariMaterial.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = ThrowIfNull(0, $"There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
+                        renderer = ThrowIfNull(0, "There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
                     }
                 });
 
@@ -199,12 +199,12 @@ namespace JungianHuntress_Persona3YukariMod
                     new SkinDefParams.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets\\SkinMods\\JungianHuntress_Persona3YukariMod\\Meshes\\YukariTakeba.mesh"),
-                        renderer = ThrowIfNull(0, $"There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
+                        renderer = ThrowIfNull(0, "There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
                     },
                     new SkinDefParams.MeshReplacement
                     {
                         mesh = null,
-                        renderer = ThrowIfNull(1, $"There is no renderer with the name \"HuntressScarfMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh"))
+                        renderer = ThrowIfNull(1, "There is no renderer with the name \"HuntressScarfMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh"))
                     }
                 });
 
@@ -302,7 +302,7 @@ namespace JungianHuntress_Persona3YukariMod
                 skin.rootObject = model;
 
                 // Base Skins
-                TryCatchThrow("Base Skins", () => skin.baseSkins = new[] { ThrowIfOutOfBounds(0, $"Index 0 is out of bounds of skins array", skinController.skins, 0) });
+                TryCatchThrow("Base Skins", () => skin.baseSkins = new[] { ThrowIfOutOfBounds(0, "Index 0 is out of bounds of skins array", skinController.skins, 0) });
 
                 // Unlockable Name
                 TryCatchThrow("Unlockable Name", () => skin.unlockableDef = ContentManager.unlockableDefs.FirstOrDefault(def => def.cachedName == "Yukari Takeba"));
@@ -318,14 +318,14 @@ namespace JungianHuntress_Persona3YukariMod
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/YukariMaterial.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = ThrowIfNull(0, $"There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
+                        renderer = ThrowIfNull(0, "There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
                     },
                     new CharacterModel.RendererInfo
                     {
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/Resources/Scarf.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = ThrowIfNull(1, $"There is no renderer with the name \"HuntressScarfMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh"))
+                        renderer = ThrowIfNull(1, "There is no renderer with the name \"HuntressScarfMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressScarfMesh"))
                     }
                 });
 
@@ -337,7 +337,7 @@ namespace JungianHuntress_Persona3YukariMod
                         // Only the body mesh is swapped here. The scarf keeps its own mesh and
                         // gets Scarf.mat through its renderer info.
                         mesh = assetBundle.LoadAsset<Mesh>("Assets\\SkinMods\\JungianHuntress_Persona3YukariMod\\Meshes\\YukariTakeba.mesh"),
-                        renderer = ThrowIfNull(0, $"There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
+                        renderer = ThrowIfNull(0, "There is no renderer with the name \"HuntressMesh\"", renderers.FirstOrDefault(r => r.name == "HuntressMesh"))
                     }
                 });
 
